@@ -193,7 +193,7 @@ uint32_t FT_Read(uint32_t handle, char *buffer, int count, int *read)
     board_file(path, sizeof path, m_Open[handle - 1].m_Serial, "rx");
     rx = fopen(path, "rb");
     if (rx == NULL)
-        return count > 0 ? FT_IO_ERROR : FT_OK;
+        return FT_IO_ERROR;
     fseek(rx, m_Open[handle - 1].m_RxRead, SEEK_SET);
     done = count > 0 ? fread(buffer, 1, (size_t)count, rx) : 0;
     fclose(rx);

@@ -37,8 +37,7 @@ namespace WrapperChameleon.Tests
 
         private string Tx(string pSerial)
         {
-            string path = Path.Combine(m_Boards, pSerial, "tx");
-            return File.Exists(path) ? File.ReadAllText(path) : "";
+            return File.ReadAllText(Path.Combine(m_Boards, pSerial, "tx"));
         }
 
         /// <summary>Attaches one board with the given reply text and opens it.</summary>
