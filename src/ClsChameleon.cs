@@ -219,6 +219,9 @@ namespace WrapperChameleon
                     0
                     );
 
+                // A failed creation gives all bits set; it is kept as zero, which means closed.
+                if (HandleChameleon == unchecked((UInt32)Chameleon.INVALID_HANDLE_VALUE))
+                    HandleChameleon = 0;
 
                 if (HandleChameleon != 0)
                 {

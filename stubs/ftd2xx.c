@@ -22,6 +22,8 @@
 #define FT_INVALID_PARAMETER 6
 #define FT_LIST_NUMBER_ONLY 0x80000000u
 #define FT_LIST_BY_INDEX 0x40000000u
+/* What FT_W32_CreateFile gives when it fails, as Win32's CreateFile does: all bits set. */
+#define INVALID_HANDLE_VALUE 0xFFFFFFFFu
 
 #define MAX_BOARDS 64
 #define SERIAL_SIZE 64
@@ -131,7 +133,7 @@ uint32_t FT_W32_CreateFile(const char *name, uint32_t access, uint32_t share, ui
             attached = 1;
     free_boards(boards, count);
     if (!attached)
-        return 0;
+        return INVALID_HANDLE_VALUE;
     for (int slot = 0; slot < MAX_BOARDS; slot++)
         if (!m_Open[slot].m_InUse)
         {
@@ -141,7 +143,7 @@ uint32_t FT_W32_CreateFile(const char *name, uint32_t access, uint32_t share, ui
             m_Open[slot].m_Serial[SERIAL_SIZE - 1] = '\0';
             return slot + 1;
         }
-    return 0;
+    return INVALID_HANDLE_VALUE;
 }
 
 uint16_t FT_W32_CloseHandle(uint32_t handle)
