@@ -116,7 +116,6 @@ namespace WrapperChameleon
         {
 
             IntPtr pBuf = new IntPtr(); // pointer to buffer receiving the device serial number
-            chamEnumError _status;
             chamEnumFlagListDevices _listFlagDevice = 0;
 
             String _buffer = ""; //buffer for device id
@@ -133,7 +132,7 @@ namespace WrapperChameleon
 
                 // The count-only flag makes the driver write the number of devices into the first
                 // argument; the buffer is not used.
-                _status = Chameleon.FT_ListDevices(ref _nbDevice, IntPtr.Zero, _listFlagDevice);
+                Chameleon.FT_ListDevices(ref _nbDevice, IntPtr.Zero, _listFlagDevice);
                 for (int i = 0; i < _nbDevice; i++)
                 {
 
@@ -144,7 +143,7 @@ namespace WrapperChameleon
                     _listFlagDevice =
                         chamEnumFlagListDevices.FT_LIST_BY_INDEX |
                        chamEnumFlagListDevices.FT_OPEN_BY_SERIAL_NUMBER;
-                    _status = Chameleon.FT_List(i, pBuf, _listFlagDevice);
+                    Chameleon.FT_List(i, pBuf, _listFlagDevice);
 
                     // Only the first 16 characters are taken, then cut at the first null, so a
                     // serial longer than 16 characters is truncated and a shorter one loses its
@@ -313,7 +312,7 @@ namespace WrapperChameleon
 
             try
             {
-                chamEnumError _status = Chameleon.FT_GetStatus(HandleChameleon, ref count, ref lpdwAmountInTxQueue, ref lpdwEventStatus);
+                Chameleon.FT_GetStatus(HandleChameleon, ref count, ref lpdwAmountInTxQueue, ref lpdwEventStatus);
                 return count;
             }
             catch (Exception )
@@ -344,7 +343,7 @@ namespace WrapperChameleon
                 if (dataAvail > 0)
                 {
                     IntPtr pBuffer = Marshal.AllocHGlobal(dataAvail);
-                   chamEnumError _status = Chameleon.FT_Read(HandleChameleon, pBuffer, dataAvail, ref byteRead);
+                   Chameleon.FT_Read(HandleChameleon, pBuffer, dataAvail, ref byteRead);
 
                     if (byteRead > 0)
                     {
