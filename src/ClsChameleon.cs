@@ -149,9 +149,9 @@ namespace WrapperChameleon
                     // serial longer than 16 characters is truncated and a shorter one loses its
                     // padding.
                     _buffer = Marshal.PtrToStringAnsi(pBuf, 16);
-                    int sortbuff = _buffer.IndexOf('\0');
-                    if (sortbuff >= 0)
-                        _buffer = _buffer.Substring(0, sortbuff);
+                    int endOfSerial = _buffer.IndexOf('\0');
+                    if (endOfSerial >= 0)
+                        _buffer = _buffer.Substring(0, endOfSerial);
 
 
                     Boolean find = false;
